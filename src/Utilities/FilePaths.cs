@@ -1,0 +1,8 @@
+namespace SkywarnIlnLogger.Utilities;
+
+internal class FilePaths
+{
+    public FilePaths()
+    {
+    }
+}

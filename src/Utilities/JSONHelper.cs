@@ -1,0 +1,8 @@
+namespace SkywarnIlnLogger.Utilities;
+
+internal class JSONHelper
+{
+    public JSONHelper()
+    {
+    }
+}
