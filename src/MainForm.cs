@@ -65,6 +65,7 @@ public class MainForm : Form
         _spotterReportsControl!.LoadRecentSpotterReports();
         // The first alert refresh is started without awaiting, so the constructor returns before
         // it completes. Its errors are not observed here.
+        _statusStripControl!.SetLastPoll(DateTime.Now.ToString("HH:mm:ss"));
         _ = _alertsControl!.RefreshAlertsAsync();
 
         // Wire up database sync status
@@ -712,6 +713,7 @@ public class MainForm : Form
             _alertPollingTimer!.Stop();
             try
             {
+                _statusStripControl!.SetLastPoll(DateTime.Now.ToString("HH:mm:ss"));
                 await _alertsControl!.RefreshAlertsAsync();
                 await SyncService.RunSyncCycleAsync();
             }

@@ -54,7 +54,7 @@ public sealed class TranscriptionsControl : UserControl
         var config = BoondockApiClient.LoadConfiguration();
         if (config.HasValue)
         {
-            _apiClient = new BoondockApiClient(HttpClientFactory.Create(), config.Value.baseUrl, config.Value.apiKey);
+            _apiClient = new BoondockApiClient(HttpClientFactory.Create(), config.Value.Url, config.Value.ApiKey);
         }
     }
 
