@@ -204,8 +204,8 @@ namespace SkywarnIlnLogger.Data
             command.Parameters.AddWithValue("$Web", alert.Web);
             // The "O" round-trip format keeps the offset and fractional seconds, which GetAll's
             // TryParse reads back.
-            command.Parameters.AddWithValue("$SentUtc", alert.SentUtc?.ToString("O"));
-            command.Parameters.AddWithValue("$ExpiresUtc", alert.ExpiresUtc?.ToString("O"));
+            command.Parameters.AddWithValue("$SentUtc", (object?)alert.SentUtc?.ToString("O") ?? DBNull.Value);
+            command.Parameters.AddWithValue("$ExpiresUtc", (object?)alert.ExpiresUtc?.ToString("O") ?? DBNull.Value);
             // Overwritten on every upsert, so it holds the time of the most recent upsert for that
             // alert.
             command.Parameters.AddWithValue("$LastSeenUtc", DateTime.UtcNow.ToString("O"));

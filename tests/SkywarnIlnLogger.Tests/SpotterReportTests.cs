@@ -1,0 +1,81 @@
+using System.Reflection;
+using SkywarnIlnLogger.Data;
+using SkywarnIlnLogger.Models;
+using SkywarnIlnLogger.UserControls;
+
+namespace SkywarnIlnLogger.Tests;
+
+public class SpotterReportTests
+{
+    private static T Field<T>(Control root, string name) where T : Control => TestSupport.Find<T>(root, c => c.Name == name);
+
+    [Fact]
+    public void Report_IsSavedInUtcWithItsIncident_ListedAndEditedInPlace()
+    {
+        TestSupport.FreshInstall();
+        var incidentId = IncidentRepository.Insert(new Incident { Title = "Storm net", Status = "Open", OpenedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow });
+        var control = new SpotterReportsControl();
+        using var host = TestSupport.Host(control);
+        control.LoadStaticLists(["Clinton", "Warren"]);
+        control.LoadRecentSpotterReports();
+
+        var localTime = new DateTime(2026, 6, 1, 16, 30, 0, DateTimeKind.Local);
+        Field<DateTimePicker>(control, "ReportTime").Value = localTime;
+        Field<ComboBox>(control, "County").SelectedItem = "Clinton";
+        Field<TextBox>(control, "Location").Text = "2 mi N Wilmington";
+        Field<TextBox>(control, "Latitude").Text = "39.4753";
+        Field<TextBox>(control, "Longitude").Text = "-83.8285";
+        Field<TextBox>(control, "Reporter").Text = "Spotter A";
+        Field<ComboBox>(control, "ReportType").SelectedItem = "Hail";
+        Field<TextBox>(control, "Magnitude").Text = "1.00 in";
+        var incidentCombo = Field<ComboBox>(control, "Incident");
+        incidentCombo.SelectedItem = incidentCombo.Items.Cast<object>().First(i => i.ToString()!.Contains("Storm net"));
+        TestSupport.Button(control, "Save").PerformClick();
+
+        var saved = Assert.Single(SpotterReportRepository.GetRecent(10));
+        Assert.Equal(localTime.ToUniversalTime(), saved.ReportTimeUtc);
+        Assert.Equal((39.4753, -83.8285), (saved.Latitude, saved.Longitude));
+        Assert.Equal(incidentId, saved.IncidentId);
+        Assert.Equal(("Clinton", "Hail", "1.00 in"), (saved.County, saved.ReportType, saved.MagnitudeText));
+
+        // Choosing the listed report loads it; saving again updates the same row.
+        TestSupport.Button(control, "New").PerformClick();
+        var grid = TestSupport.Find<DataGridView>(control, _ => true);
+        Assert.Equal(1, grid.Rows.Count);
+        typeof(DataGridView).GetMethod("OnCellClick", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(grid, [new DataGridViewCellEventArgs(1, 0)]);
+        Assert.Equal("2 mi N Wilmington", Field<TextBox>(control, "Location").Text);
+        Field<TextBox>(control, "Latitude").Text = "";
+        TestSupport.Button(control, "Save").PerformClick();
+
+        var edited = Assert.Single(SpotterReportRepository.GetRecent(10));
+        Assert.Equal(saved.Id, edited.Id);
+        Assert.Null(edited.Latitude);
+        Assert.Equal(incidentId, edited.IncidentId);
+    }
+
+    [Fact]
+    public void PickOnMap_FillsTheCoordinatesOfThePickedPoint()
+    {
+        TestSupport.FreshInstall(s => (s.DefaultMapLatitude, s.DefaultMapLongitude) = (39.5, -84.25));
+        var control = new SpotterReportsControl();
+        using var host = TestSupport.Host(control);
+
+        // While the picker is open, click its map (the page posts its centre) and take the point.
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            var picker = Application.OpenForms.OfType<MapLocationPickerDialog>().FirstOrDefault();
+            if (picker == null) return;
+            timer.Stop();
+            var map = TestSupport.Find<Label>(picker, l => l.Text.Contains("click to pick"));
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(map, [EventArgs.Empty]);
+            TestSupport.Button(picker, "Select Location").PerformClick();
+        };
+        timer.Start();
+        TestSupport.Button(control, "Pick on Map…").PerformClick();
+
+        Assert.Equal("39.500000", Field<TextBox>(control, "Latitude").Text);
+        Assert.Equal("-84.250000", Field<TextBox>(control, "Longitude").Text);
+    }
+}
