@@ -55,27 +55,37 @@ public class SpotterReportTests
     }
 
     [Fact]
-    public void PickOnMap_FillsTheCoordinatesOfThePickedPoint()
+    public void PickOnMap_AfterAPlaceSearch_FillsTheCoordinatesOfThePickedPoint()
     {
-        TestSupport.FreshInstall(s => (s.DefaultMapLatitude, s.DefaultMapLongitude) = (39.5, -84.25));
+        TestSupport.FreshInstall();
         var control = new SpotterReportsControl();
         using var host = TestSupport.Host(control);
 
-        // While the picker is open, click its map (the page posts its centre) and take the point.
+        // While the picker is open: search a place, then click the map (the page posts its centre)
+        // and take the point.
+        var searched = false;
         var timer = new System.Windows.Forms.Timer { Interval = 200 };
         timer.Tick += (_, _) =>
         {
             var picker = Application.OpenForms.OfType<MapLocationPickerDialog>().FirstOrDefault();
             if (picker == null) return;
-            timer.Stop();
+            if (!searched)
+            {
+                searched = true;
+                TestSupport.Find<TextBox>(picker, _ => true).Text = "sabina";
+                TestSupport.Button(picker, "Search").PerformClick();
+                return;
+            }
             var map = TestSupport.Find<Label>(picker, l => l.Text.Contains("click to pick"));
+            if (!map.Text.Contains("39.4881")) return;
+            timer.Stop();
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(map, [EventArgs.Empty]);
             TestSupport.Button(picker, "Select Location").PerformClick();
         };
         timer.Start();
         TestSupport.Button(control, "Pick on Map…").PerformClick();
 
-        Assert.Equal("39.500000", Field<TextBox>(control, "Latitude").Text);
-        Assert.Equal("-84.250000", Field<TextBox>(control, "Longitude").Text);
+        Assert.Equal("39.488100", Field<TextBox>(control, "Latitude").Text);
+        Assert.Equal("-83.636600", Field<TextBox>(control, "Longitude").Text);
     }
 }

@@ -55,6 +55,25 @@ internal static class TestSupport
         return task.GetAwaiter().GetResult();
     }
 
+    /// <summary>
+    /// Pumps messages until the condition holds, for work a button starts without handing back.
+    /// </summary>
+    public static void WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out: " + string.Join(" | ", Application.OpenForms.Cast<Form>().SelectMany(f => All(f)).OfType<Label>().Select(l => l.Text)));
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>
+    /// The stand-in servers' addresses, set by stubs/with-standins.
+    /// </summary>
+    public static string PortalUrl => Environment.GetEnvironmentVariable("SKYWARN_PORTAL_URL")!;
+
     public static void Wait(Task task) => Wait(task.ContinueWith(t => { t.GetAwaiter().GetResult(); return true; }));
 
     public static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
