@@ -7,7 +7,7 @@
   Boondock transcriptions (Boondock.dat) HTTP on --boondock-port
 
 Each reply is computed from the request and the small data files in stubs/data/; the portal keeps
-its tokens, incidents and spotter reports in memory. Loopback only.
+its tokens, incidents and spotter reports in a state file of the run's. Loopback only.
 """
 import argparse, datetime, io, json, math, os, secrets, ssl, struct, threading, wave
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -135,12 +135,24 @@ def place_search(handler, path, query):
 # ---------------------------------------------------------------- group portal (HTTP)
 
 class Portal:
-    def __init__(self):
+    """Tokens, numbers and synced rows are kept in the state file, so a restart forgets no install."""
+
+    def __init__(self, state_path):
         self.lock = threading.Lock()
-        self.tokens = {}
-        self.rows = {"incidents": {}, "spotter-reports": {}}
-        self.numbers = {}
-        self.last_stamp = now()
+        self.state_path = state_path
+        state = {}
+        if os.path.exists(state_path):
+            with open(state_path, encoding="utf-8") as f:
+                state = json.load(f)
+        self.tokens = state.get("tokens", {})
+        self.rows = state.get("rows", {"incidents": {}, "spotter-reports": {}})
+        self.numbers = state.get("numbers", {})
+        self.last_stamp = parse_time(state["last_stamp"]) if "last_stamp" in state else now()
+
+    def save(self):
+        with open(self.state_path, "w", encoding="utf-8") as f:
+            json.dump({"tokens": self.tokens, "rows": self.rows, "numbers": self.numbers,
+                       "last_stamp": iso(self.last_stamp)}, f)
 
     def stamp(self):
         """A server time later than every one handed out before, so pulls page without gaps."""
@@ -164,6 +176,7 @@ class Portal:
                     return handler.reply(403, {"error": "Group is inactive"})
                 token = secrets.token_hex(16)
                 self.tokens[token] = code["group"]
+                self.save()
                 return handler.reply(200, self.config(code["group"], group, token))
 
             group_id = self.tokens.get(handler.bearer())
@@ -174,11 +187,15 @@ class Portal:
             if path == "/api/config":
                 return handler.reply(200, self.config(group_id, data["groups"][group_id], handler.bearer()))
             if path == "/api/incidents/next-number":
-                return handler.reply(200, {"incident_number": self.next_number(group_id)})
+                number = self.next_number(group_id)
+                self.save()
+                return handler.reply(200, {"incident_number": number})
             if len(parts) == 3 and parts[:2] == ["api", "sync"] and parts[2] in self.rows:
                 store = self.rows[parts[2]].setdefault(group_id, {})
                 if method == "POST":
-                    return handler.reply(200, [self.store(store, row, group_id, parts[2]) for row in handler.body()])
+                    stored = [self.store(store, row, group_id, parts[2]) for row in handler.body()]
+                    self.save()
+                    return handler.reply(200, stored)
                 since = parse_time(query.get("since", "0001-01-01T00:00:00Z"))
                 newer = sorted((r for r in store.values() if parse_time(r["updated_at"]) > since),
                                key=lambda r: parse_time(r["updated_at"]))
@@ -251,6 +268,7 @@ def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--cert", required=True, help="PEM certificate for the two HTTPS host names")
     parser.add_argument("--key", required=True)
+    parser.add_argument("--state", required=True, help="JSON file for the portal's tokens and synced rows")
     parser.add_argument("--https-port", type=int, default=443)
     parser.add_argument("--portal-port", type=int, default=8765)
     parser.add_argument("--boondock-port", type=int, default=8766)
@@ -259,7 +277,7 @@ def main():
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(args.cert, args.key)
     serve(args.https_port, public_app, context)
-    serve(args.portal_port, Portal())
+    serve(args.portal_port, Portal(args.state))
     serve(args.boondock_port, boondock_app)
     print(f"stand-ins: https 127.0.0.1:{args.https_port}, portal http://127.0.0.1:{args.portal_port}, "
           f"boondock http://127.0.0.1:{args.boondock_port}", flush=True)

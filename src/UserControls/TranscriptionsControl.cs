@@ -198,15 +198,17 @@ public sealed class TranscriptionsControl : UserControl
         });
 
         // UseColumnTextForLinkValue shows "Download" in every row, whatever the cell value holds.
-        _transcriptionsGrid.Columns.Add(new DataGridViewLinkColumn
+        var downloadColumn = new DataGridViewLinkColumn
         {
             Name = "Download",
             HeaderText = "Download",
             Width = 100,
-            ReadOnly = true,
-            Text = "Download",
-            UseColumnTextForLinkValue = true
-        });
+            ReadOnly = true
+        };
+        _transcriptionsGrid.Columns.Add(downloadColumn);
+        // Mono's link column takes these two only once it belongs to a grid.
+        downloadColumn.Text = "Download";
+        downloadColumn.UseColumnTextForLinkValue = true;
 
         // For the link column, this fires only when the link text itself is clicked.
         _transcriptionsGrid.CellContentClick += TranscriptionsGrid_CellContentClick;
