@@ -25,10 +25,9 @@ internal sealed class SkypeMessageForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         ShowInTaskbar = false;
 
-        // The calling entity lives in the saved settings (app.config only seeds them once). A
-        // missing value becomes empty, which the formatter treats as absent and so drops that
+        // A missing setting becomes empty, which the formatter treats as absent and so drops that
         // header line.
-        string callingEntity = AppSettingsService.Current.NwsCallingEntity ?? string.Empty;
+        string callingEntity = ConfigurationManager.AppSettings["NwsCallingEntity"] ?? string.Empty;
         string nwsOffice = ConfigurationManager.AppSettings["NwsOffice"] ?? string.Empty;
         string message = FormatSkypeMessage(callingEntity, nwsOffice, reportTime, county, location, latitude, longitude,
             reporter, reportType, magnitude, source, notes);
