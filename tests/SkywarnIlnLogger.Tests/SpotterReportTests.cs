@@ -2,6 +2,7 @@ using System.Reflection;
 using SkywarnIlnLogger.Data;
 using SkywarnIlnLogger.Models;
 using SkywarnIlnLogger.UserControls;
+using SkywarnIlnLogger.Utilities;
 
 namespace SkywarnIlnLogger.Tests;
 
@@ -87,5 +88,51 @@ public class SpotterReportTests
 
         Assert.Equal("39.488100", Field<TextBox>(control, "Latitude").Text);
         Assert.Equal("-83.636600", Field<TextBox>(control, "Longitude").Text);
+    }
+
+    [Fact]
+    public void ChatMessages_CarryTheEditorsReport_InPlainAndSlackForms()
+    {
+        TestSupport.FreshInstall();
+        var control = new SpotterReportsControl();
+        using var host = TestSupport.Host(control);
+        control.LoadStaticLists(["Clinton"]);
+        Field<ComboBox>(control, "County").SelectedItem = "Clinton";
+        Field<TextBox>(control, "Location").Text = "Sabina";
+        Field<TextBox>(control, "Latitude").Text = "39.4881";
+        Field<TextBox>(control, "Reporter").Text = "Spotter A";
+        Field<ComboBox>(control, "ReportType").SelectedItem = "Funnel Cloud";
+        Field<TextBox>(control, "Notes").Text = "Rotating, no touchdown";
+
+        string Message<TForm>(string button) where TForm : Form
+        {
+            var text = "";
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                var form = Application.OpenForms.OfType<TForm>().FirstOrDefault();
+                if (form == null) return;
+                timer.Stop();
+                text = TestSupport.Find<TextBox>(form, _ => true).Text;
+                TestSupport.Button(form, "Close").PerformClick();
+            };
+            timer.Start();
+            TestSupport.Button(control, button).PerformClick();
+            return text;
+        }
+
+        var plain = Message<SkypeMessageForm>("Skype Message…");
+        foreach (var line in new[] { "County: Clinton", "Location: Sabina", "Latitude: 39.4881", "Reporter: Spotter A", "Type: Funnel Cloud", "Notes: Rotating, no touchdown" })
+            Assert.Contains(line, plain);
+
+        var slack = Message<SlackMessageForm>("Slack Message…");
+        Assert.Contains("*Location:* Sabina", slack);
+        Assert.Contains("*Type:* Funnel Cloud", slack);
+        Assert.DoesNotContain("Latitude", slack);
+
+        // Hiding the button in Settings hides it at once.
+        AppSettingsService.Current.ShowSkypeMessageButton = false;
+        control.ApplySkypeMessageButtonVisibility();
+        Assert.False(TestSupport.Button(control, "Skype Message…").Visible);
     }
 }

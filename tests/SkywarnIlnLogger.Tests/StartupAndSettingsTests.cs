@@ -1,3 +1,4 @@
+using System.Reflection;
 using SkywarnIlnLogger.Services;
 using SkywarnIlnLogger.Utilities;
 
@@ -5,6 +6,48 @@ namespace SkywarnIlnLogger.Tests;
 
 public class StartupAndSettingsTests
 {
+    [Fact]
+    public void StartupCheck_ReportsTheFirstMissingField_OpensSettingsThere_AndPassesOnceSaved()
+    {
+        TestSupport.FreshInstall(s => (s.NwsApiCallEmail, s.Operators) = ("", []));
+        var captions = new List<string>();
+        Control? focused = null;
+
+        // Answer the dialogs as a user would: read each message, and fill in the field Settings
+        // opens at.
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            var settings = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+            var message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not SettingsForm && f.Text == "Setup Required");
+            if (message != null)
+            {
+                captions.Add(message.Text);
+                TestSupport.Button(message, "OK").PerformClick();
+            }
+            else if (settings != null)
+            {
+                focused = settings.ActiveControl;
+                if (focused is TextBox box)
+                    box.Text = "net@example.org";
+                else
+                    ((DataGridView)focused!).Rows.Add("Sam Roe", "N0SAM");
+                TestSupport.Button(settings, "Save").PerformClick();
+            }
+        };
+        timer.Start();
+        var passed = (bool)typeof(Program).GetMethod("ValidateStartupSettings", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, null)!;
+        timer.Stop();
+
+        Assert.True(passed);
+        Assert.Equal(2, captions.Count);
+        AppSettingsService.Load();
+        Assert.Equal("net@example.org", AppSettingsService.Current.NwsApiCallEmail);
+        Assert.Equal("Sam Roe (N0SAM)", Assert.Single(AppSettingsService.Current.Operators).DisplayName);
+        Assert.IsType<DataGridView>(focused);
+    }
+
     [Theory]
     [InlineData(SettingsField.CallingEntity, "NWS")]
     [InlineData(SettingsField.ContactEmail, "NWS")]
