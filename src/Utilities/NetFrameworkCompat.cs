@@ -74,5 +74,7 @@ internal sealed class SocketsHttpHandler : HttpClientHandler
 
 internal sealed class SocketsHttpConnectionContext
 {
-    public DnsEndPoint DnsEndPoint { get; } = new(string.Empty, 0);
+    public SocketsHttpConnectionContext(DnsEndPoint dnsEndPoint) => DnsEndPoint = dnsEndPoint;
+
+    public DnsEndPoint DnsEndPoint { get; }
 }
