@@ -191,6 +191,7 @@ public sealed class AlertsControl : UserControl
 
     private void BindAlerts()
     {
+        var selectedId = SelectedAlert?.Id;
         var county = _countyCombo.SelectedItem?.ToString() ?? FilterAllCounties;
         var shown = county == FilterAllCounties
             ? _alerts
@@ -218,6 +219,10 @@ public sealed class AlertsControl : UserControl
             _alertsGrid.Rows[i].DefaultCellStyle.BackColor = ColorRuleService.GetBackColor(shown[i]);
             _alertsGrid.Rows[i].DefaultCellStyle.ForeColor = ColorRuleService.GetForeColor(shown[i]);
         }
+
+        var selectedIndex = rows.FindIndex(r => r.AlertId == selectedId);
+        if (selectedIndex >= 0)
+            _alertsGrid.CurrentCell = _alertsGrid.Rows[selectedIndex].Cells["Event"];
 
         SelectedAlertChanged?.Invoke(this, SelectedAlert);
     }

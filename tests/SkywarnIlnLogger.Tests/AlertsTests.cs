@@ -82,15 +82,20 @@ public class AlertsTests
         using var __ = host;
         var saved = 0;
         control.IncidentSaved += (_, _) => saved++;
-        var alert = AlertRepository.GetAll().First(a => a.Event == "Tornado Warning");
+        AlertRow? detailed = null;
+        control.SelectedAlertChanged += (_, a) => detailed = a;
+        var alert = AlertRepository.GetAll().First(a => a.Event == "Flood Watch");
 
-        SelectRow(control, "Tornado Warning");
+        // The chosen alert, not the first one, stays selected across the next poll.
+        SelectRow(control, "Flood Watch");
+        TestSupport.Wait(control.RefreshAlertsAsync());
+        Assert.Equal(alert.Id, detailed?.Id);
         TestSupport.Button(control, "Add Selected Alert").PerformClick();
         TestSupport.Button(control, "Save Incident").PerformClick();
 
         var incident = Assert.Single(IncidentRepository.GetRecent(10));
         Assert.Equal(alert.Headline, incident.Title);
-        Assert.Contains("EVENT: Tornado Warning", incident.Narrative);
+        Assert.Contains("EVENT: Flood Watch", incident.Narrative);
         Assert.Null(incident.IncidentNumber);
         Assert.Equal("Open", incident.Status);
         Assert.Equal("Jane Doe (N0CALL)", incident.OperatorName);
