@@ -79,10 +79,10 @@ public class ServerTests
             Title = "Hail core over Wilmington", Status = "Open", OperatorName = "Jane Doe",
             OpenedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow
         });
-        SpotterReportRepository.Insert(new SpotterReport
+        var reportId = SpotterReportRepository.Insert(new SpotterReport
         {
             IncidentId = incidentId, ReportTimeUtc = DateTime.UtcNow, County = "Clinton", ReportType = "Hail",
-            MagnitudeText = "1.75 in", LocationText = "Wilmington"
+            MagnitudeText = "1.75 in", LocationText = "Wilmington", Latitude = 39.4453, Longitude = -83.8285
         });
         var statuses = new List<string>();
         EventHandler<string> record = (_, s) => statuses.Add(s);
@@ -95,13 +95,15 @@ public class ServerTests
             Assert.NotNull(pushed.IncidentNumber);
             Assert.Empty(IncidentRepository.GetUnsyncedIncidents());
             Assert.Empty(SpotterReportRepository.GetUnsyncedReports());
+            var own = SpotterReportRepository.GetById(reportId)!;
+            Assert.Equal((39.4453, -83.8285), (own.Latitude, own.Longitude));
 
             ProvisionedInstall();
             TestSupport.Wait(SyncService.RunSyncCycleAsync());
             var pulled = IncidentRepository.GetBySyncId(pushed.SyncId)!;
             Assert.Equal((pushed.Title, pushed.IncidentNumber), (pulled.Title, pulled.IncidentNumber));
             var report = Assert.Single(SpotterReportRepository.GetRecent(10), r => r.MagnitudeText == "1.75 in");
-            Assert.Equal(pulled.Id, report.IncidentId);
+            Assert.Equal((pulled.Id, 39.4453, -83.8285), (report.IncidentId, report.Latitude, report.Longitude));
             Assert.NotEmpty(AppSettingsService.Current.LastIncidentPullAt);
 
             // A token the server no longer knows ends provisioning.
