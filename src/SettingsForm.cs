@@ -78,6 +78,7 @@ public class SettingsForm : Form
         var saveButton = FormLayoutHelper.CreateActionButton("Save", 90);
         saveButton.Click += (_, _) => SaveAndClose();
         var cancelButton = FormLayoutHelper.CreateActionButton("Cancel", 90, DialogResult.Cancel);
+        cancelButton.Click += (_, _) => Close();
         var buttonPanel = FormLayoutHelper.CreateRightAlignedButtonPanel(cancelButton, saveButton);
         buttonPanel.Dock = DockStyle.Bottom;
         buttonPanel.Padding = new Padding(8);

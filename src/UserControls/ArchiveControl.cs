@@ -93,7 +93,7 @@ public sealed class ArchiveControl : UserControl
         // the top edge and the Fill grid gets the remaining space.
         archivePanel.Controls.Add(toolbar);
 
-        Controls.Add(archivePanel);
+        Controls.Add(archivePanel.Parent!);
     }
 
     private void ApplyFilters()

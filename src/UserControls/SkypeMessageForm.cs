@@ -27,7 +27,7 @@ internal sealed class SkypeMessageForm : Form
 
         // A missing setting becomes empty, which the formatter treats as absent and so drops that
         // header line.
-        string callingEntity = ConfigurationManager.AppSettings["NwsCallingEntity"] ?? string.Empty;
+        string callingEntity = AppSettingsService.Current.NwsCallingEntity;
         string nwsOffice = ConfigurationManager.AppSettings["NwsOffice"] ?? string.Empty;
         string message = FormatSkypeMessage(callingEntity, nwsOffice, reportTime, county, location, latitude, longitude,
             reporter, reportType, magnitude, source, notes);

@@ -73,7 +73,7 @@ internal sealed class SlackMessageForm : Form
 
         // These settings are read on every call. A missing key or a whitespace-only value drops
         // that quoted line.
-        string callingEntity = ConfigurationManager.AppSettings["NwsCallingEntity"] ?? string.Empty;
+        string callingEntity = AppSettingsService.Current.NwsCallingEntity;
         string nwsOffice = ConfigurationManager.AppSettings["NwsOffice"] ?? string.Empty;
         if (!string.IsNullOrWhiteSpace(callingEntity))
         {

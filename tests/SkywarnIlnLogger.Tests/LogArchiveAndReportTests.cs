@@ -55,6 +55,7 @@ public class LogArchiveAndReportTests
         TestSupport.Button(archive, "Reload").PerformClick();
         var grid = TestSupport.Find<DataGridView>(archive, _ => true);
         Assert.Equal(3, grid.Rows.Count);
+        Assert.True(TestSupport.Find<Label>(archive, l => l.Text == "Archived Alerts").Visible);
 
         TestSupport.Find<ComboBox>(archive, _ => true).SelectedItem = "Moderate";
         Assert.Equal(2, grid.Rows.Count);

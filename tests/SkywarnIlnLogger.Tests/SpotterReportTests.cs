@@ -122,10 +122,11 @@ public class SpotterReportTests
         }
 
         var plain = Message<SkypeMessageForm>("Skype Message…");
-        foreach (var line in new[] { "County: Clinton", "Location: Sabina", "Latitude: 39.4881", "Reporter: Spotter A", "Type: Funnel Cloud", "Notes: Rotating, no touchdown" })
+        foreach (var line in new[] { "Entity: TestNet", "County: Clinton", "Location: Sabina", "Latitude: 39.4881", "Reporter: Spotter A", "Type: Funnel Cloud", "Notes: Rotating, no touchdown" })
             Assert.Contains(line, plain);
 
         var slack = Message<SlackMessageForm>("Slack Message…");
+        Assert.Contains(">*Entity:* TestNet", slack);
         Assert.Contains("*Location:* Sabina", slack);
         Assert.Contains("*Type:* Funnel Cloud", slack);
         Assert.DoesNotContain("Latitude", slack);
@@ -134,5 +135,8 @@ public class SpotterReportTests
         AppSettingsService.Current.ShowSkypeMessageButton = false;
         control.ApplySkypeMessageButtonVisibility();
         Assert.False(TestSupport.Button(control, "Skype Message…").Visible);
+        // And a tab made while it is turned off starts without it.
+        using var hiddenHost = TestSupport.Host(new SpotterReportsControl());
+        Assert.False(TestSupport.Button(hiddenHost, "Skype Message…").Visible);
     }
 }

@@ -72,6 +72,7 @@ public class StartupAndSettingsTests
             form.Show();
             TestSupport.Find<TextBox>(form, t => t.Text == "").Text = "Edited";
             TestSupport.Button(form, "Cancel").PerformClick();
+            Assert.False(form.Visible);
         }
         AppSettingsService.Load();
         Assert.Equal("", AppSettingsService.Current.NwsCallingEntity);
