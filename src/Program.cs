@@ -17,7 +17,7 @@ namespace SkywarnIlnLogger
 
             try
             {
-                UpdateManager = new UpdateManager(new GithubSource("example-org/operators-console", null, false));
+                UpdateManager = new UpdateManager(new GithubSource("https://github.com/riverbend-spotters/skywarn-operators-console", null, false));
             }
             catch (Exception ex)
             {
