@@ -377,7 +377,8 @@ public class MainForm : Form
 
             var changeLogContent = File.ReadAllText(changeLogPath);
 
-            var changeLogForm = new Form
+            using var changeLogFont = new Font("Consolas", 9);
+            using var changeLogForm = new Form
             {
                 Text = "Change Log",
                 Width = 800,
@@ -393,7 +394,7 @@ public class MainForm : Form
             {
                 Dock = DockStyle.Fill,
                 ReadOnly = true,
-                Font = new Font("Consolas", 9),
+                Font = changeLogFont,
                 BackColor = System.Drawing.Color.White,
                 Text = changeLogContent,
                 WordWrap = true
@@ -425,10 +426,11 @@ public class MainForm : Form
             AppSettingsService.Current.CoverageCounties,
             AppSettingsService.Current.Operators.Select(o => o.DisplayName).ToList());
 
-        // Spotter lists are rebuilt from the new county list. Alerts gets counties and operator
-        // names through ReloadSettings.
+        // Spotter and incident log lists are rebuilt from the new county list. Alerts gets
+        // counties and operator names through ReloadSettings.
         _spotterReportsControl?.LoadStaticLists(AppSettingsService.Current.CoverageCounties);
         _spotterReportsControl?.ApplySkypeMessageButtonVisibility();
+        _incidentLogControl?.LoadStaticLists(AppSettingsService.Current.CoverageCounties);
 
         // Show/hide Alert Detail tab based on setting
         var showAlertDetail = AppSettingsService.Current.ShowAlertDetailTab;

@@ -33,8 +33,9 @@ internal sealed class SplashForm : Form
         _versionText = "Version " + infoVersion.Split('+')[0];
 
         // The name must match the embedded resource's full manifest name. If it is absent, the
-        // stream is null and the splash shows with no image.
-        using var stream = asm.GetManifestResourceStream("SkywarnIlnLogger.SkywarnConsoleSplash.png");
+        // stream is null and the splash shows with no image. The stream stays open for as long as
+        // the image it backs.
+        var stream = asm.GetManifestResourceStream("SkywarnIlnLogger.SkywarnConsoleSplash.png");
         if (stream is not null)
         {
             BackgroundImage = Image.FromStream(stream);

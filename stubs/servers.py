@@ -62,8 +62,7 @@ class Handler(BaseHTTPRequestHandler):
         return auth[7:].strip() if auth.startswith("Bearer ") else ""
 
     def body(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        return json.loads(self.rfile.read(length) or b"null")
+        return json.loads(self.raw_body or b"null")
 
     def do_GET(self):
         self.route("GET")
@@ -72,6 +71,8 @@ class Handler(BaseHTTPRequestHandler):
         self.route("POST")
 
     def route(self, method):
+        # Read before any reply, so a refused request leaves no body on a kept-alive connection.
+        self.raw_body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         url = urlparse(self.path)
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
         try:

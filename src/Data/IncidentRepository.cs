@@ -298,8 +298,8 @@ WHERE SyncId = $SyncId;";
         command.Parameters.AddWithValue("$OperatorName", incident.OperatorName);
         command.Parameters.AddWithValue("$Status", incident.Status);
         command.Parameters.AddWithValue("$Narrative", incident.Narrative);
-        command.Parameters.AddWithValue("$OpenedUtc", incident.OpenedUtc.ToUniversalTime().ToString(UtcFormat));
-        command.Parameters.AddWithValue("$UpdatedUtc", incident.UpdatedUtc.ToUniversalTime().ToString(UtcFormat));
+        command.Parameters.AddWithValue("$OpenedUtc", incident.OpenedUtc.ToUniversalTime().ToString("O"));
+        command.Parameters.AddWithValue("$UpdatedUtc", incident.UpdatedUtc.ToUniversalTime().ToString("O"));
         command.Parameters.AddWithValue("$UpdatedAt", incident.UpdatedAt.ToUniversalTime().ToString(UtcFormat));
         // SyncedAt is set equal to UpdatedAt, so UpdatedAt > SyncedAt is false and the row is not
         // sent back.

@@ -113,8 +113,8 @@ namespace SkywarnIlnLogger.Models
                     System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.AssumeUniversal); // Treat as UTC
 
-                // ToString() with no format uses the current culture's layout.
-                item.Timestamp = dt.ToLocalTime().ToString(); // Convert to local time
+                // Kept in the same layout, now in local time, for LocalTimestamp to read.
+                item.Timestamp = dt.ToLocalTime().ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture); // Convert to local time
             }
 
             return item;

@@ -253,8 +253,9 @@ public class NwsApiClient
                         MessageBox.Show($"NWS response from '{url}' did not return an alerts FeatureCollection (no 'features' array). If you intended to fetch active alerts use an alerts endpoint such as 'https://api.weather.gov/alerts/active?area=OH'.", "Unexpected NWS Response", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                 }
-                catch (HttpRequestException httpEx)
+                catch (Exception httpEx) when (httpEx is HttpRequestException or TaskCanceledException or JsonException)
                 {
+                    // A timeout or a body that is not JSON skips the state the same way.
                     System.Diagnostics.Trace.TraceWarning($"HTTP error fetching alerts for state {state}: {httpEx.Message}");
                 }
             }

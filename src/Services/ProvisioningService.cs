@@ -69,6 +69,11 @@ internal static class ProvisioningService
             // HttpClient reports its timeout as TaskCanceledException.
             return (false, "The request timed out. Check the Web Portal URL and your connection.");
         }
+        catch (JsonException)
+        {
+            // A success status with a body that is not JSON, such as a proxy's HTML page.
+            return (false, "Server returned an empty or invalid response.");
+        }
     }
 
     /// <summary>
@@ -123,6 +128,10 @@ internal static class ProvisioningService
         catch (TaskCanceledException)
         {
             return (false, "The request timed out. Check the Web Portal URL and your connection.");
+        }
+        catch (JsonException)
+        {
+            return (false, "Server returned an empty or invalid response.");
         }
     }
 }

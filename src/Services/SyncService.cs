@@ -69,22 +69,26 @@ namespace SkywarnIlnLogger.Services
                 // Incidents are pushed before spotter reports so that a report's incident_sync_id
                 // names an incident already sent to the server. Pulls keep the same order, so
                 // parent incidents are upserted before their reports.
+                // A 401 in any step revokes provisioning, and the steps after it are skipped.
                 await PushIncidentsAsync(settings);
-                await PushSpotterReportsAsync(settings);
-                await PullIncidentsAsync(settings);
-                await PullSpotterReportsAsync(settings);
+                if (settings.IsProvisioned) await PushSpotterReportsAsync(settings);
+                if (settings.IsProvisioned) await PullIncidentsAsync(settings);
+                if (settings.IsProvisioned) await PullSpotterReportsAsync(settings);
+                if (!settings.IsProvisioned)
+                    return;
                 
                 // Persist updated last-pull cursor
                 AppSettingsService.Save(settings);
                 
-                // Reached only when no step threw. A failed batch or a non-success pull returns
-                // quietly and still reports "Synced" here.
+                // Reached only when no step threw and the token still holds. A failed batch or a
+                // non-success pull throws, and the catch below reports it.
                 SyncStatusChanged?.Invoke(null, $"Synced {DateTime.Now:HH:mm}");
             }
             catch (Exception ex)
             {
-                // Any exception ends the cycle here, including a network failure or a malformed
-                // JSON body. Rows not yet marked synced are sent again next cycle.
+                // Any exception ends the cycle here, including a network failure, a non-success
+                // status or a malformed JSON body. Rows not yet marked synced are sent again next
+                // cycle.
                 SyncStatusChanged?.Invoke(null, $"Sync error — {ex.Message}");
             }
             finally
@@ -169,8 +173,8 @@ namespace SkywarnIlnLogger.Services
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
 
                 using HttpResponseMessage response = await _http.SendAsync(request);
-                // Only a 401 stops the remaining batches; other failures move on to the next
-                // batch.
+                // A 401 revokes provisioning; any other failure throws. Either way the remaining
+                // batches are not sent.
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     HandleRevocation(settings);
@@ -178,8 +182,7 @@ namespace SkywarnIlnLogger.Services
                 }
                 // A failed batch is never marked synced, so its rows stay unsynced and are pushed
                 // again next cycle.
-                if (!response.IsSuccessStatusCode)
-                    continue;
+                response.EnsureSuccessStatusCode();
 
                 // Server echoes back each incident with its (possibly newly assigned)
                 // incident_number. Use those numbers to mark rows as synced.
@@ -268,8 +271,7 @@ namespace SkywarnIlnLogger.Services
                     HandleRevocation(settings);
                     return;
                 }
-                if (!response.IsSuccessStatusCode)
-                    continue;
+                response.EnsureSuccessStatusCode();
 
                 // Server echoes back the synced reports
                 string responseBody = await response.Content.ReadAsStringAsync();
@@ -321,11 +323,10 @@ namespace SkywarnIlnLogger.Services
                     HandleRevocation(settings);
                     return;
                 }
-                // An early return leaves the saved cursor unchanged, even if earlier pages in this
-                // loop were applied. The next cycle re-reads those pages, so applying a row must
-                // be repeatable.
-                if (!response.IsSuccessStatusCode)
-                    return;
+                // A failure leaves the saved cursor unchanged, even if earlier pages in this loop
+                // were applied. The next cycle re-reads those pages, so applying a row must be
+                // repeatable.
+                response.EnsureSuccessStatusCode();
 
                 string body = await response.Content.ReadAsStringAsync();
                 using JsonDocument doc = JsonDocument.Parse(body);
@@ -427,8 +428,7 @@ namespace SkywarnIlnLogger.Services
                     HandleRevocation(settings);
                     return;
                 }
-                if (!response.IsSuccessStatusCode)
-                    return;
+                response.EnsureSuccessStatusCode();
 
                 string body = await response.Content.ReadAsStringAsync();
                 using JsonDocument doc = JsonDocument.Parse(body);
@@ -469,8 +469,8 @@ namespace SkywarnIlnLogger.Services
                 moreData = false;
             }
 
-            // Persist the updated cursor. If network or auth error occurred mid-loop,
-            // this line is skipped by the early-return branch above, preserving the cursor.
+            // Persist the updated cursor. If a network, server or auth error occurred mid-loop,
+            // this line is skipped by the throw or early return above, preserving the cursor.
             if (newCursor != null)
                 settings.LastIncidentPullAt = newCursor;
         }

@@ -77,7 +77,7 @@ namespace SkywarnIlnLogger.UserControls
                 Dock = DockStyle.Fill,
                 Format = DateTimePickerFormat.Custom,
                 CustomFormat = "MM/dd/yyyy HH:mm",
-                Value = DateTime.Now.AddDays(1)
+                Value = DateTime.Now
             };
 
             Button okButton = FormLayoutHelper.CreateActionButton("Generate Report", 140, DialogResult.OK);

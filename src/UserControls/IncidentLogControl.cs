@@ -30,6 +30,7 @@ namespace SkywarnIlnLogger.UserControls
         private System.Windows.Forms.DateTimePicker _incidentEndPicker = null!;
         private System.Windows.Forms.CheckBox _incidentOnlyOpenCheck = null!;
         private System.Windows.Forms.ComboBox _countyFilterCombo = null!;
+        private Font? _pendingFont;
         private IContainer? components = null;
 
         public IncidentLogControl()
@@ -147,7 +148,8 @@ namespace SkywarnIlnLogger.UserControls
                     var cell = row.Cells["IncidentNumber"];
                     if (cell != null)
                     {
-                        cell.Style.Font = new Font(_incidentLogGrid.Font, FontStyle.Italic);
+                        // One italic font serves every pending cell of every reload.
+                        cell.Style.Font = _pendingFont ??= new Font(_incidentLogGrid.Font, FontStyle.Italic);
                         cell.Style.ForeColor = Color.Gray;
                     }
                 }
@@ -326,6 +328,8 @@ namespace SkywarnIlnLogger.UserControls
             {
                 components.Dispose();
             }
+            if (disposing)
+                _pendingFont?.Dispose();
 
             base.Dispose(disposing);
         }

@@ -307,9 +307,10 @@ public sealed class KeywordManagementForm : Form
             {
                 foreach (var kvp in dict)
                 {
-                    // Values of any other length or prefix are skipped. Non-hex digits throw, and
-                    // the outer catch then ends the load, so later entries are not read.
-                    if (kvp.Value.StartsWith("#") && kvp.Value.Length == 7)
+                    // Values that are missing, of any other length or prefix, or not hex are
+                    // skipped, and the entries after them are still read.
+                    if (kvp.Value?.Length == 7 && kvp.Value.StartsWith("#") &&
+                        int.TryParse(kvp.Value[1..], System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out _))
                     {
                         var r = Convert.ToInt32(kvp.Value[1..3], 16);
                         var g = Convert.ToInt32(kvp.Value[3..5], 16);

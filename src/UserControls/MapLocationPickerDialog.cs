@@ -354,7 +354,7 @@ public sealed class MapLocationPickerDialog : Form
     <div id=""map""></div>
     <script>
         // Initialize map with provided coordinates
-        var map = L.map('map').setView([{_initialLatitude}, {_initialLongitude}], {_initialZoom});
+        var map = L.map('map').setView([{_initialLatitude.ToString(CultureInfo.InvariantCulture)}, {_initialLongitude.ToString(CultureInfo.InvariantCulture)}], {_initialZoom});
 
         // Add OpenStreetMap tile layer
         L.tileLayer('https://{{s}}.tile.openstreetmap.org/{{z}}/{{x}}/{{y}}.png', {{

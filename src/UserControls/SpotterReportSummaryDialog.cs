@@ -65,8 +65,8 @@ namespace SkywarnIlnLogger.UserControls
                 Font = new Font("Segoe UI", 9.5F, FontStyle.Bold)
             };
 
-            // The start defaults to midnight today and the end to this moment tomorrow. For
-            // example, opened at 14:30 the range runs from 00:00 today to 14:30 tomorrow.
+            // The start defaults to midnight today and the end to this moment. For example,
+            // opened at 14:30 the range runs from 00:00 to 14:30 today.
             _startPicker = new DateTimePicker ()
             {
                 Dock = DockStyle.Fill,
@@ -88,7 +88,7 @@ namespace SkywarnIlnLogger.UserControls
                 Dock = DockStyle.Fill,
                 Format = DateTimePickerFormat.Custom,
                 CustomFormat = "MM/dd/yyyy HH:mm",
-                Value = DateTime.Now.AddDays(1)
+                Value = DateTime.Now
             };
 
             Button generateButton = FormLayoutHelper.CreateActionButton("Generate Summary", 140, DialogResult.OK);

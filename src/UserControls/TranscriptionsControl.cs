@@ -460,14 +460,16 @@ public sealed class TranscriptionsControl : UserControl
 
             if (keywordDict != null)
             {
+                // The file holds the whole list, so keywords removed from it stop highlighting.
+                _keywordColors.Clear();
                 foreach (var kvp in keywordDict)
                 {
-                    // Parse hex color back to Color object
-                    if (kvp.Value.StartsWith("#") && kvp.Value.Length == 7)
+                    // Parse hex color back to Color object. A missing or malformed value skips
+                    // only its own entry.
+                    if (kvp.Value?.Length == 7 && kvp.Value.StartsWith("#") &&
+                        int.TryParse(kvp.Value.Substring(1), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out _))
                     {
-                        // "#FFA500" gives r=255, g=165, b=0. A non-hex digit throws
-                        // FormatException, which stops loading the remaining entries but keeps
-                        // those already added.
+                        // "#FFA500" gives r=255, g=165, b=0.
                         int r = System.Convert.ToInt32(kvp.Value.Substring(1, 2), 16);
                         int g = System.Convert.ToInt32(kvp.Value.Substring(3, 2), 16);
                         int b = System.Convert.ToInt32(kvp.Value.Substring(5, 2), 16);

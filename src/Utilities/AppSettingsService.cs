@@ -66,17 +66,20 @@ public static class AppSettingsService
             {
                 var json = File.ReadAllText(LegacySettingsPath);
                 Current = JsonSerializer.Deserialize<AppSettings>(json, JsonOptions) ?? new AppSettings();
-                // Writes the legacy content into the profile folder so later loads use it.
-                Save(Current);
+                // Writes the legacy content into the profile folder so later loads use it, unless a
+                // profile file is there that could not be read.
+                if (!File.Exists(SettingsPath))
+                    Save(Current);
                 return;
             }
             catch { }
         }
 
         // Reached only when neither file could be read. Saving here means the next Load reads the
-        // profile file.
+        // profile file; one that exists but could not be read is kept as it is.
         Current = MigrateFromAppConfig();
-        Save(Current);
+        if (!File.Exists(SettingsPath))
+            Save(Current);
     }
 
     public static void Save(AppSettings settings)

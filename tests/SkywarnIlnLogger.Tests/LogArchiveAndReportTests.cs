@@ -92,5 +92,9 @@ public class LogArchiveAndReportTests
         Assert.Contains("Wind Damage: 1", summary);
         Assert.Contains("Clinton: 2", summary);
         Assert.DoesNotContain("Tornado", summary);
+
+        // Accepted as it opens, the range ends now, not in the future.
+        using var dialog = new EndOfActionReportDialog();
+        Assert.InRange(dialog.EndDate, DateTime.Now.AddMinutes(-1), DateTime.Now);
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using SkywarnIlnLogger.Data;
 using SkywarnIlnLogger.Models;
 using SkywarnIlnLogger.Services;
@@ -32,6 +33,21 @@ public class ServerTests
         Assert.Equal((false, "Group is inactive."),
             TestSupport.Wait(ProvisioningService.ProvisionAsync(TestSupport.PortalUrl, "DORMANT-2026")));
         Assert.False(AppSettingsService.Current.IsProvisioned);
+        // A proxy that answers with its own page is a failure, not an exception.
+        using (var proxy = new HttpListener())
+        {
+            proxy.Prefixes.Add("http://127.0.0.1:8767/");
+            proxy.Start();
+            proxy.BeginGetContext(r =>
+            {
+                using var response = proxy.EndGetContext(r).Response;
+                var page = System.Text.Encoding.UTF8.GetBytes("<html><body>Sign in to the network</body></html>");
+                response.ContentType = "text/html";
+                response.OutputStream.Write(page, 0, page.Length);
+            }, null);
+            Assert.Equal((false, "Server returned an empty or invalid response."),
+                TestSupport.Wait(ProvisioningService.ProvisionAsync("http://127.0.0.1:8767", GoodCode)));
+        }
 
         using var form = new SettingsForm();
         form.Show();
@@ -106,11 +122,13 @@ public class ServerTests
             Assert.Equal((pulled.Id, 39.4453, -83.8285), (report.IncidentId, report.Latitude, report.Longitude));
             Assert.NotEmpty(AppSettingsService.Current.LastIncidentPullAt);
 
-            // A token the server no longer knows ends provisioning.
+            // A token the server no longer knows ends provisioning, and the cycle with it.
+            var unsentId = IncidentRepository.Insert(new Incident { Title = "Unsent", Status = "Open", OpenedUtc = DateTime.UtcNow, UpdatedUtc = DateTime.UtcNow });
             AppSettingsService.Current.ApiToken = "revoked-token";
             TestSupport.Wait(SyncService.RunSyncCycleAsync());
             Assert.False(AppSettingsService.Current.IsProvisioned);
-            Assert.Contains("Not provisioned — token revoked", statuses);
+            Assert.Equal("Not provisioned — token revoked", statuses.Last());
+            Assert.Contains(IncidentRepository.GetUnsyncedIncidents(), i => i.Id == unsentId);
         }
         finally
         {
@@ -129,6 +147,32 @@ public class ServerTests
         Assert.Equal(4, alerts.Count);
         var coverage = new IlnCoverageService();
         Assert.DoesNotContain(alerts.Where(coverage.IsInCoverage), a => a.Event == "Wind Advisory");
+
+        // A state whose answer is not JSON is skipped, and the next state is still fetched.
+        var messages = new List<string>();
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "").ToList())
+            {
+                messages.Add(box.Text);
+                TestSupport.Button(box, "OK").PerformClick();
+            }
+        };
+        timer.Start();
+        var withBadState = TestSupport.Wait(new NwsApiClient(new HttpClient(new NotJsonFor("OH"))).GetActiveAlertsAsync("", ""));
+        timer.Stop();
+        Assert.Empty(messages);
+        Assert.Equal("Severe Thunderstorm Warning", Assert.Single(withBadState).Event);
+    }
+
+    /// <summary>Answers one state's alerts request with a page that is not JSON.</summary>
+    private sealed class NotJsonFor(string area) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            request.RequestUri!.Query.EndsWith("area=" + area)
+                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("<html>Gateway busy</html>") })
+                : base.SendAsync(request, cancellationToken);
     }
 
     [Fact]
@@ -157,5 +201,52 @@ public class ServerTests
         Assert.Equal([101, 102, 104], page.Select(t => t.Id).ToArray());
         Assert.Contains("quarter size hail", page[0].Transcription);
         Assert.Equal([102], TestSupport.Wait(client.GetTranscriptionsAsync(2, 1)).Select(t => t.Id).ToArray());
+
+        // On the tab, a keyword removed in the management dialog stops highlighting its rows.
+        var dat = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Boondock.dat");
+        var keywords = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TranscriptionKeywords.json");
+        File.WriteAllLines(dat, [Environment.GetEnvironmentVariable("SKYWARN_BOONDOCK_URL")!, Environment.GetEnvironmentVariable("SKYWARN_BOONDOCK_KEY")!]);
+        File.WriteAllText(keywords, "{ \"hail\": \"#FFA500\", \"tornado\": \"#FF0000\" }");
+        try
+        {
+            var control = new TranscriptionsControl();
+            using var host = TestSupport.Host(control);
+            var grid = TestSupport.Find<DataGridView>(control, _ => true);
+            TestSupport.Button(control, "Refresh").PerformClick();
+            TestSupport.WaitUntil(() => grid.Rows.Count == 3);
+            int Shade(int id) => grid.Rows.Cast<DataGridViewRow>().First(r => (int)r.Cells[1].Value == id).DefaultCellStyle.BackColor.ToArgb();
+            Assert.Equal(System.Drawing.Color.FromArgb(255, 165, 0).ToArgb(), Shade(101));
+
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                var confirm = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Confirm Remove");
+                var manage = Application.OpenForms.OfType<KeywordManagementForm>().FirstOrDefault();
+                if (confirm != null)
+                    TestSupport.Button(confirm, "Yes").PerformClick();
+                else if (manage != null && manage.Keywords.ContainsKey("hail"))
+                {
+                    var list = TestSupport.Find<DataGridView>(manage, _ => true);
+                    list.ClearSelection();
+                    list.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Keyword"].Value == "hail").Selected = true;
+                    // Posted, so that this tick ends before the confirmation opens.
+                    manage.BeginInvoke(new Action(TestSupport.Button(manage, "Remove Selected").PerformClick));
+                }
+                else if (manage != null)
+                {
+                    timer.Stop();
+                    TestSupport.Button(manage, "Close").PerformClick();
+                }
+            };
+            timer.Start();
+            TestSupport.Button(control, "Manage Keyword Highlighting...").PerformClick();
+            Assert.Equal(System.Drawing.Color.White.ToArgb(), Shade(101));
+            Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 0).ToArgb(), Shade(104));
+        }
+        finally
+        {
+            File.Delete(dat);
+            File.Delete(keywords);
+        }
     }
 }

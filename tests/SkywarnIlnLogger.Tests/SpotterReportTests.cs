@@ -62,6 +62,13 @@ public class SpotterReportTests
         var control = new SpotterReportsControl();
         using var host = TestSupport.Host(control);
 
+        // On a system that writes decimals with a comma, the map still opens at the report's point.
+        Field<TextBox>(control, "Latitude").Text = "39.4453";
+        Field<TextBox>(control, "Longitude").Text = "-83.8285";
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        string opened = "";
+
         // While the picker is open: search a place, then click the map (the page posts its centre)
         // and take the point.
         var searched = false;
@@ -72,20 +79,29 @@ public class SpotterReportTests
             if (picker == null) return;
             if (!searched)
             {
+                opened = TestSupport.Find<Label>(picker, l => l.Text.StartsWith("(page of")).Text;
                 searched = true;
                 TestSupport.Find<TextBox>(picker, _ => true).Text = "sabina";
                 TestSupport.Button(picker, "Search").PerformClick();
                 return;
             }
-            var map = TestSupport.Find<Label>(picker, l => l.Text.Contains("click to pick"));
+            var map = TestSupport.Find<Label>(picker, l => l.Text.StartsWith("(page of"));
             if (!map.Text.Contains("39.4881")) return;
             timer.Stop();
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(map, [EventArgs.Empty]);
             TestSupport.Button(picker, "Select Location").PerformClick();
         };
         timer.Start();
-        TestSupport.Button(control, "Pick on Map…").PerformClick();
+        try
+        {
+            TestSupport.Button(control, "Pick on Map…").PerformClick();
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
 
+        Assert.Contains("Centre 39.4453, -83.8285", opened);
         Assert.Equal("39.488100", Field<TextBox>(control, "Latitude").Text);
         Assert.Equal("-83.636600", Field<TextBox>(control, "Longitude").Text);
     }

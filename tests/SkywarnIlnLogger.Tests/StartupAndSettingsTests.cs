@@ -88,6 +88,13 @@ public class StartupAndSettingsTests
         Assert.Equal("RiverbendNet", AppSettingsService.Current.NwsCallingEntity);
         Assert.Equal(["Clinton", "Warren"], AppSettingsService.Current.CoverageCounties);
         Assert.Equal("Jane Doe (N0CALL)", Assert.Single(AppSettingsService.Current.Operators).DisplayName);
+
+        // A load while the file is held by another writer keeps it, rather than saving defaults over it.
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SkywarnIlnLogger", "settings.json");
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            AppSettingsService.Load();
+        AppSettingsService.Load();
+        Assert.Equal("RiverbendNet", AppSettingsService.Current.NwsCallingEntity);
     }
 
     [Fact]
