@@ -309,9 +309,11 @@ public sealed class TranscriptionsControl : UserControl
 
     private void ApplyKeywordHighlighting()
     {
-        // With no keywords, rows are left with whatever colours they already have.
+        // With no keywords, rows go back to the grid's own colours, as rebuilt rows have.
         if (_keywordColors.Count == 0)
         {
+            foreach (DataGridViewRow row in _transcriptionsGrid.Rows)
+                row.DefaultCellStyle.BackColor = row.DefaultCellStyle.ForeColor = System.Drawing.Color.Empty;
             return;
         }
 

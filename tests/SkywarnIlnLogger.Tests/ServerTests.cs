@@ -202,7 +202,7 @@ public class ServerTests
         Assert.Contains("quarter size hail", page[0].Transcription);
         Assert.Equal([102], TestSupport.Wait(client.GetTranscriptionsAsync(2, 1)).Select(t => t.Id).ToArray());
 
-        // On the tab, a keyword removed in the management dialog stops highlighting its rows.
+        // On the tab, a keyword removed in the management dialog stops highlighting its rows, the last one too.
         var dat = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Boondock.dat");
         var keywords = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TranscriptionKeywords.json");
         File.WriteAllLines(dat, [Environment.GetEnvironmentVariable("SKYWARN_BOONDOCK_URL")!, Environment.GetEnvironmentVariable("SKYWARN_BOONDOCK_KEY")!]);
@@ -217,6 +217,7 @@ public class ServerTests
             int Shade(int id) => grid.Rows.Cast<DataGridViewRow>().First(r => (int)r.Cells[1].Value == id).DefaultCellStyle.BackColor.ToArgb();
             Assert.Equal(System.Drawing.Color.FromArgb(255, 165, 0).ToArgb(), Shade(101));
 
+            var remove = "hail";
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
             {
@@ -224,24 +225,25 @@ public class ServerTests
                 var manage = Application.OpenForms.OfType<KeywordManagementForm>().FirstOrDefault();
                 if (confirm != null)
                     TestSupport.Button(confirm, "Yes").PerformClick();
-                else if (manage != null && manage.Keywords.ContainsKey("hail"))
+                else if (manage != null && manage.Keywords.ContainsKey(remove))
                 {
                     var list = TestSupport.Find<DataGridView>(manage, _ => true);
                     list.ClearSelection();
-                    list.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Keyword"].Value == "hail").Selected = true;
+                    list.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Keyword"].Value == remove).Selected = true;
                     // Posted, so that this tick ends before the confirmation opens.
                     manage.BeginInvoke(new Action(TestSupport.Button(manage, "Remove Selected").PerformClick));
                 }
                 else if (manage != null)
-                {
-                    timer.Stop();
                     TestSupport.Button(manage, "Close").PerformClick();
-                }
             };
             timer.Start();
             TestSupport.Button(control, "Manage Keyword Highlighting...").PerformClick();
             Assert.Equal(System.Drawing.Color.White.ToArgb(), Shade(101));
             Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 0).ToArgb(), Shade(104));
+            remove = "tornado";
+            TestSupport.Button(control, "Manage Keyword Highlighting...").PerformClick();
+            timer.Stop();
+            Assert.Equal(System.Drawing.Color.Empty.ToArgb(), Shade(104));
         }
         finally
         {
