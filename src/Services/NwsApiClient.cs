@@ -171,7 +171,7 @@ public class NwsApiClient
         return distinctCounties;
     }
 
-    public async Task<List<AlertRow>> GetActiveAlertsAsync(string NwsApiCaller, string NwsCallingEntity)
+    public async Task<List<AlertRow>> GetActiveAlertsAsync(string nwsApiCallEmail, string nwsCallingEntity)
     {
         var results = new List<AlertRow>();
 

@@ -18,8 +18,8 @@ namespace SkywarnIlnLogger.UserControls
         {
             FormLayoutHelper.ApplyDpiDefaults(this);
 
-            Size defaultClientSize = FormLayoutHelper.ScaleSize(new Size(420, 220));
-            Size minimumClientSize = FormLayoutHelper.ScaleSize(new Size(420, 220));
+            Size defaultSize = FormLayoutHelper.ScaleSize(new Size(420, 220));
+            Size minimumSize = FormLayoutHelper.ScaleSize(new Size(420, 220));
             Padding contentPadding = FormLayoutHelper.ScalePadding(new Padding(16));
             int labelColumnWidth = FormLayoutHelper.ScalePixels(120);
 
@@ -28,8 +28,8 @@ namespace SkywarnIlnLogger.UserControls
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = false;
             MinimizeBox = false;
-            Size = defaultClientSize;
-            MinimumSize = minimumClientSize;
+            Size = defaultSize;
+            MinimumSize = minimumSize;
             BackColor = Color.WhiteSmoke;
 
             TableLayoutPanel mainTable = new()

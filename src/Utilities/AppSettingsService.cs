@@ -152,8 +152,8 @@ public static class AppSettingsService
             // +5 skips "area=". For example "…?area=oh&status=actual" gives "OH". Any value that
             // isn't two letters leaves "OH".
             var stateStart = nwsApiUrl.IndexOf("area=", StringComparison.OrdinalIgnoreCase) + 5;
-            var stateEnd = nwsApiUrl[stateStart..].Split('&')[0].Trim().ToUpperInvariant();
-            if (stateEnd.Length == 2) settings.NwsState = stateEnd;
+            var state = nwsApiUrl[stateStart..].Split('&')[0].Trim().ToUpperInvariant();
+            if (state.Length == 2) settings.NwsState = state;
         }
 
         var pollInterval = ConfigurationManager.AppSettings["AlertPollingSeconds"];
