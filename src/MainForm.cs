@@ -175,7 +175,7 @@ public class MainForm : Form
         Width = 1700;
         Height = 980;
         MinimumSize = new Size(1400, 800);
-        BackColor = Color.FromArgb(245, 247, 250);
+        BackColor = ThemeColors.FormBackground;
 
         // Load icon from embedded resources (works in both debug and release modes)
         using var iconStream = typeof(MainForm).Assembly.GetManifestResourceStream("SkywarnIlnLogger.icon.ico");

@@ -140,7 +140,7 @@ namespace SkywarnIlnLogger.UserControls
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false,
                 MinimizeBox = false,
-                BackColor = Color.FromArgb(245, 247, 250)
+                BackColor = ThemeColors.FormBackground
             };
 
             // ShowDialog does not dispose a modal form, so the using block releases it after it

@@ -14,9 +14,9 @@ internal static class ThemeColors
     public static readonly Color CardBackground = Color.White;
     public static readonly Color AlternateRow = Color.FromArgb(255, 251, 242);
     /// <summary>
-    /// Same value as Chrome, but defined separately.
+    /// The same colour as Chrome.
     /// </summary>
-    public static readonly Color SelectionBack = Color.FromArgb(38, 38, 44);
+    public static readonly Color SelectionBack = Chrome;
 }
 
 /// <summary>
