@@ -52,8 +52,7 @@ SELECT last_insert_rowid();";
         command.Parameters.AddWithValue("$SyncId", incident.SyncId);
         command.Parameters.AddWithValue("$UpdatedAt", incident.UpdatedAt.ToUniversalTime().ToString(UtcFormat));
 
-        var id = command.ExecuteScalar();
-        return Convert.ToInt32(id);
+        return Convert.ToInt32(command.ExecuteScalar());
     }
 
     /// <summary>
@@ -336,7 +335,7 @@ WHERE Status != 'Closed' OR Status IS NULL;";
     private static Incident ReadIncident(SqliteDataReader reader)
     {
         var incidentNumber = reader.IsDBNull(1) ? "" : reader.GetString(1);
-        var incident = new Incident
+        return new Incident
         {
             Id = reader.GetInt32(0),
             IncidentNumber = string.IsNullOrEmpty(incidentNumber) ? null : incidentNumber,
@@ -355,6 +354,5 @@ WHERE Status != 'Closed' OR Status IS NULL;";
                 : DateTime.Parse(reader.GetString(10), null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal),
             NwsAlertId = reader.IsDBNull(11) ? null : reader.GetString(11)
         };
-        return incident;
     }
 }

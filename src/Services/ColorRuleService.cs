@@ -19,7 +19,7 @@ public static class ColorRuleService
         if (evt.Contains("Flash Flood Warning")) return Color.ForestGreen;
         if (evt.Contains("Tornado Watch")) return Color.Goldenrod;
 
-        var severity = (alert.Severity ?? string.Empty);
+        var severity = alert.Severity ?? string.Empty;
         if (severity.Equals("Extreme", StringComparison.OrdinalIgnoreCase)) return Color.DarkRed;
         if (severity.Equals("Severe", StringComparison.OrdinalIgnoreCase)) return Color.IndianRed;
 

@@ -48,7 +48,7 @@ internal static class FormLayoutHelper
         DialogResult dialogResult = DialogResult.None)
     {
         // A minimumWidth of 0 sets no minimum. Height is never constrained.
-        var btn = new Button
+        return new Button
         {
             Text = text,
             AutoSize = true,
@@ -59,8 +59,6 @@ internal static class FormLayoutHelper
             DialogResult = dialogResult,
             Margin = ScalePadding(new Padding(0, 0, 8, 0))
         };
-
-        return btn;
     }
 
     public static FlowLayoutPanel CreateRightAlignedButtonPanel(params Control[] controls)
